@@ -33,14 +33,14 @@ namespace AnotherEntrance { [BepInPlugin(Id,"Another Entrance",Version)] public 
     /// most once every half second per client.
     /// </summary>
     void ReceiveStateRequest(ulong sender,FastBufferReader reader){ if(!network.IsServer||!Ready||!stateKnown||reader.Length-reader.Position!=8||!network.ConnectedClients.ContainsKey(sender))return;reader.ReadValueSafe(out int seed);reader.ReadValueSafe(out int level);if(seed!=state.Seed||level!=state.Level||(lastStateRequest.TryGetValue(sender,out float last)&&Time.unscaledTime-last<.5f))return;lastStateRequest[sender]=Time.unscaledTime;SendState(sender);}
-    void SendState(ulong client){ using(var w=new FastBufferWriter(69,Allocator.Temp)){state.Write(w);messenger.SendNamedMessage(StateMessage,client,w,NetworkDelivery.ReliableFragmentedSequenced);}}
-    void BroadcastState(){ using(var w=new FastBufferWriter(69,Allocator.Temp)){state.Write(w);foreach(ulong client in network.ConnectedClientsIds) if(client!=network.LocalClientId)messenger.SendNamedMessage(StateMessage,client,w,NetworkDelivery.ReliableFragmentedSequenced);}}
+    void SendState(ulong client){ using(var w=new FastBufferWriter(EntranceState.Size,Allocator.Temp)){state.Write(w);messenger.SendNamedMessage(StateMessage,client,w,NetworkDelivery.ReliableFragmentedSequenced);}}
+    void BroadcastState(){ using(var w=new FastBufferWriter(EntranceState.Size,Allocator.Temp)){state.Write(w);foreach(ulong client in network.ConnectedClientsIds) if(client!=network.LocalClientId)messenger.SendNamedMessage(StateMessage,client,w,NetworkDelivery.ReliableFragmentedSequenced);}}
     /// <summary>
     /// Accepts only an exact 69-byte state from the host that matches this moon and seed and is
     /// newer than both the current epoch and any cleared landing. A failed build leaves stateKnown
     /// false, so the same epoch can be accepted again.
     /// </summary>
-    void ReceiveState(ulong sender,FastBufferReader reader){ if(network.IsServer||sender!=NetworkManager.ServerClientId||!Ready||reader.Length-reader.Position!=69)return;EntranceState received=EntranceState.Read(reader);var round=StartOfRound.Instance;if(!received.Valid||received.Epoch<=minimumEpoch||received.Seed!=round.randomMapSeed||received.Level!=round.currentLevelID||(stateKnown&&received.Epoch<=state.Epoch))return;state=received;landing=true;stateKnown=BuildWorld();Logger.LogInfo("Received extra entrance for landing "+state.Epoch+": "+state.Exists);}
+    void ReceiveState(ulong sender,FastBufferReader reader){ if(network.IsServer||sender!=NetworkManager.ServerClientId||!Ready||reader.Length-reader.Position!=EntranceState.Size)return;EntranceState received=EntranceState.Read(reader);var round=StartOfRound.Instance;if(!received.Valid||received.Epoch<=minimumEpoch||received.Seed!=round.randomMapSeed||received.Level!=round.currentLevelID||(stateKnown&&received.Epoch<=state.Epoch))return;state=received;landing=true;stateKnown=BuildWorld();Logger.LogInfo("Received extra entrance for landing "+state.Epoch+": "+state.Exists);}
     /// <summary>
     /// 10 bytes: an 8-byte epoch, a bool and a byte.
     /// </summary>
@@ -87,7 +87,7 @@ namespace AnotherEntrance { [BepInPlugin(Id,"Another Entrance",Version)] public 
     /// <summary>
     /// Kept across scene loads so the message handlers and landing state outlive level changes.
     /// </summary>
-    void Awake(){gameObject.hideFlags|=HideFlags.HideAndDontSave;DontDestroyOnLoad(gameObject);enabledMod=Config.Bind("Host","Enabled",true,"Generate an extra hatch and return rope. Host setting.");chance=Config.Bind("Host","SpawnChance",100,new ConfigDescription("Chance per landing, in percent. Host setting.",new AcceptableValueRange<int>(0,100)));holdTime=Config.Bind("Host","HoldTime",1.2f,new ConfigDescription("Seconds to hold the normal interact button. Synced by the host.",new AcceptableValueRange<float>(.5f,5f)));minimumDistance=Config.Bind("Host","MinimumEntranceDistance",10f,new ConfigDescription("Minimum distance from existing entrances, in metres. Host setting.",new AcceptableValueRange<float>(3f,50f)));SceneManager.sceneUnloaded+=SceneUnloaded;Logger.LogInfo("Another Entrance 0.1.1 loaded. All players need this mod.");}
+    void Awake(){gameObject.hideFlags|=HideFlags.HideAndDontSave;DontDestroyOnLoad(gameObject);enabledMod=Config.Bind("Host","Enabled",true,"Generate an extra hatch and return rope. Host setting.");chance=Config.Bind("Host","SpawnChance",100,new ConfigDescription("Chance per landing, in percent. Host setting.",new AcceptableValueRange<int>(0,100)));holdTime=Config.Bind("Host","HoldTime",1.2f,new ConfigDescription("Seconds to hold the normal interact button. Synced by the host.",new AcceptableValueRange<float>(.5f,5f)));minimumDistance=Config.Bind("Host","MinimumEntranceDistance",10f,new ConfigDescription("Minimum distance from existing entrances, in metres. Host setting.",new AcceptableValueRange<float>(3f,50f)));SceneManager.sceneUnloaded+=SceneUnloaded;Logger.LogInfo("Another Entrance "+Version+" loaded. All players need this mod.");}
     /// <summary>
     /// Polls every 0.1 s. A different or stopped NetworkManager resets everything bound to the old
     /// one.

@@ -29,7 +29,7 @@ namespace AnotherEntrance
         private readonly float distanceSquared;
         private readonly List<Vector3> outsideDoors = new List<Vector3>();
         private readonly List<Vector3> insideDoors = new List<Vector3>();
-        private readonly UnityEngine.AI.NavMeshPath path = new UnityEngine.AI.NavMeshPath();
+        private readonly NavMeshPath path = new NavMeshPath();
         private readonly Bounds shipBounds;
         private readonly bool hasShip;
         private int outdoorGround;

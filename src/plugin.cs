@@ -99,7 +99,7 @@ namespace AnotherEntrance { [BepInPlugin(Id,"Another Entrance",Version)] public 
     /// Waits a second after landing, then seeds from the map seed so the same seed and settings
     /// repeat the same chance roll and placement.
     /// </summary>
-    IEnumerator PlaceEntrance(){yield return new WaitForSeconds(1f);var round=StartOfRound.Instance;state=new EntranceState{Epoch=++nextEpoch,Seed=round.randomMapSeed,Level=round.currentLevelID,HoldTime=holdTime.Value};var random=new System.Random(state.Seed^unchecked((int)0x4A7E913B));
+    IEnumerator PlaceEntrance(){yield return new WaitForSeconds(1f);var round=StartOfRound.Instance;state=new EntranceState{Epoch=++nextEpoch,Seed=round.randomMapSeed,Level=round.currentLevelID,HoldTime=holdTime.Value};var random=new System.Random(state.Seed^0x4A7E913B);
         if(enabledMod.Value&&random.Next(100)<chance.Value){var placement=new EntrancePlacement(random,minimumDistance.Value);yield return placement.Find();if(!Ready)yield break;if(placement.Found){state.Exists=true;state.OutsideHatch=placement.OutsideHatch;state.OutsideFeet=placement.OutsideFeet;state.OutsideYaw=placement.OutsideYaw;state.InsideFeet=placement.InsideFeet;state.InsideYaw=placement.InsideYaw;state.Ceiling=placement.Ceiling;Logger.LogInfo("Extra entrance placed: outside "+state.OutsideHatch.ToString("F2")+", inside "+state.InsideFeet.ToString("F2")+", ceiling "+state.Ceiling.ToString("F2"));}else Logger.LogWarning("No safe hatch/ceiling pair found on "+round.currentLevel.sceneName+". Skipping this landing. "+placement.Diagnostics);}
         stateKnown=true;BuildWorld();BroadcastState();placing=null;}
     /// <summary>

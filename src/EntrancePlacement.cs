@@ -72,9 +72,9 @@ namespace AnotherEntrance
             // Makes raycasts see transforms moved since the last physics step. Without it, queries
             // could test stale collider positions.
             Physics.SyncTransforms();
-            RoundManager rounds = RoundManager.Instance;
-            List<Vector3> outside = Nodes(rounds.outsideAINodes, "OutsideAINode");
-            List<Vector3> inside = Nodes(rounds.insideAINodes, "AINode");
+            RoundManager roundManager = RoundManager.Instance;
+            List<Vector3> outside = Nodes(roundManager.outsideAINodes, "OutsideAINode");
+            List<Vector3> inside = Nodes(roundManager.insideAINodes, "AINode");
             // With no nodes on either side, Found stays false.
             if (outside.Count == 0 || inside.Count == 0)
             {
